@@ -47,7 +47,7 @@ namespace BrareDorTests
             m_Server.Start();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             m_Server.Stop();
         }
