@@ -122,6 +122,7 @@ namespace ExchangeServer
                 }
                 catch (Exception e)
                 {
+                    m_Log.WriteLine("Fault: " + e.Message);
                     oContext.Response.StatusCode = 500;
                     strAnswer = Fault(e.Message);
                 }
