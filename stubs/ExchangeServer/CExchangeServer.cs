@@ -628,15 +628,7 @@ namespace ExchangeServer
             public static XmlElement Add(XmlNode oParent, string strName, string strText = null)
             {
                 string strPrefix = strName.Substring(0, strName.IndexOf(':'));
-                string strNamespace = strPrefix == "s" ? SOAP_NS : strPrefix == "m" ? MESSAGES_NS : TYPES_NS;
-                XmlDocument oDocument = oParent as XmlDocument ?? oParent.OwnerDocument;
-                XmlElement oElement = oDocument.CreateElement(strName, strNamespace);
-                if (strText != null)
-                {
-                    oElement.InnerText = strText;
-                }
-                oParent.AppendChild(oElement);
-                return oElement;
+                return CExchangeServer.Add(oParent, strName, strPrefix == "s" ? SOAP_NS : strPrefix == "m" ? MESSAGES_NS : TYPES_NS, strText);
             }
         }
 
@@ -707,9 +699,13 @@ namespace ExchangeServer
             return oDocument.OuterXml;
         }
 
-        private static XmlElement Add(XmlElement oParent, string strName, string strNamespace, string strText = null)
+        /// <summary>
+        /// Appends an element of a namespace, with its text if any.
+        /// </summary>
+        private static XmlElement Add(XmlNode oParent, string strName, string strNamespace, string strText = null)
         {
-            XmlElement oElement = oParent.OwnerDocument.CreateElement(strName, strNamespace);
+            XmlDocument oDocument = oParent as XmlDocument ?? oParent.OwnerDocument;
+            XmlElement oElement = oDocument.CreateElement(strName, strNamespace);
             if (strText != null)
             {
                 oElement.InnerText = strText;
