@@ -112,12 +112,12 @@ namespace BrareDorTests
             string strFile = Path.GetTempFileName();
             File.WriteAllText(strFile, "log lines");
 
-            Assert.True(Connect().SentMessage("bob@example.com", "Report", "All done", new List<string>() { strFile }));
+            Assert.True(Connect().SentMessage("bob@example.com", "Fish & chips", "<p>All &amp; done</p>", new List<string>() { strFile }));
 
             Assert.Empty(Folder(ACCOUNT, "drafts"));
-            Assert.Equal("Report", Assert.Single(Folder(ACCOUNT, "sentitems")).Subject);
+            Assert.Equal("Fish & chips", Assert.Single(Folder(ACCOUNT, "sentitems")).Subject);
             CStoredItem received = Assert.Single(Folder("bob@example.com", "inbox"));
-            Assert.Equal("All done", received.Body);
+            Assert.Equal("<p>All &amp; done</p>", received.Body);
             Assert.Equal(ACCOUNT, received.From);
             KeyValuePair<string, byte[]> attachment = Assert.Single(received.Attachments);
             Assert.Equal(Path.GetFileName(strFile), attachment.Key);
@@ -174,10 +174,10 @@ namespace BrareDorTests
         public void HttpErrorReachesTheLogFile()
         {
             CRecordingLog log = new CRecordingLog();
-            BrareDor proxy = Connect(log);
+            BrareDor proxy = new BrareDor(log);
+            proxy.SetLocalhostEwsUrl(m_strPrefix + "ews/missing.asmx");
 
-            // the subject goes into the request unescaped: the server can't read it
-            Exception e = Assert.ThrowsAny<Exception>(() => proxy.SentMessage("bob@example.com", "Fish & chips", "Body", null));
+            Exception e = Assert.ThrowsAny<Exception>(() => proxy.GetLocalhostEwsUrl());
 
             Assert.Contains("faultstring", e.Message);
             Assert.Contains(log.Lines, line => line.StartsWith("MakeRawSoapRequest(); Exc: "));

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Security;
 using PRINELOR;
 using Xunit;
 
@@ -14,6 +16,16 @@ namespace BrareDorTests
 
             Exception e = Assert.ThrowsAny<Exception>(() => proxy.Initialize("user@example.com"));
             Assert.Contains("Unable to connect to EWS", e.Message);
+        }
+
+        [Fact]
+        public void ServerCertificateMustBeTrusted()
+        {
+            new BrareDor(null);
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            new BrareDor(ExchangeVersion.Exchange2010, null);
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.True(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.None));
         }
     }
 }

@@ -60,13 +60,13 @@ namespace BrareDorTests
             File.WriteAllText(strAttachment, "synchronized");
 
             string strLog = RunProgram(m_strPrefix + "ews/exchange.asmx",
-                "<EWSSender><to>bob@example.com</to><from>alice@example.com</from><subject>Sync log</subject>"
-                + "<body>All &amp;amp; done</body><attachment>" + strAttachment + "</attachment></EWSSender>");
+                "<EWSSender><to>bob@example.com</to><from>alice@example.com</from><subject>Fish &amp; chips</subject>"
+                + "<body>&lt;p&gt;All &amp;amp; done&lt;/p&gt;</body><attachment>" + strAttachment + "</attachment></EWSSender>");
 
             Assert.Equal("1", strLog);
             CStoredItem received = Assert.Single(Folder("bob@example.com", "inbox"));
-            Assert.Equal("Sync log", received.Subject);
-            Assert.Equal("All &amp; done", received.Body);
+            Assert.Equal("Fish & chips", received.Subject);
+            Assert.Equal("<p>All &amp; done</p>", received.Body);
             Assert.Equal("alice@example.com", received.From);
             Assert.Equal("sync.log", Assert.Single(received.Attachments).Key);
             Assert.Equal("synchronized", Encoding.UTF8.GetString(Assert.Single(received.Attachments).Value));

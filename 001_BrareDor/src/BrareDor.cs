@@ -40,14 +40,14 @@ namespace PRINELOR
         {
             m_logFile = logFile;
 
-            ServicePointManager.ServerCertificateValidationCallback = (obj, certificate, chain, errors) => { return true; };
+            ServicePointManager.ServerCertificateValidationCallback = (obj, certificate, chain, errors) => { return errors == SslPolicyErrors.None; };
         }
 
         public BrareDor(ExchangeVersion ExchangeVersion, IEWSProxyLogFile logFile)
             : base()
         {
             m_logFile = logFile;
-            ServicePointManager.ServerCertificateValidationCallback = (obj, certificate, chain, errors) => { return true; };
+            ServicePointManager.ServerCertificateValidationCallback = (obj, certificate, chain, errors) => { return errors == SslPolicyErrors.None; };
             m_ExchangeVersion = ExchangeVersion;
         }
 
@@ -1082,8 +1082,8 @@ namespace PRINELOR
             sb.Append(@"<m:CreateItem MessageDisposition=""SaveOnly"">");
             sb.Append("<m:Items>");
             sb.Append("<t:Message>");
-            sb.Append(@"<t:Subject>" + Subject + @"</t:Subject>");
-            sb.Append(@"<t:Body BodyType=""HTML"">" + Body + @"</t:Body>");
+            sb.Append(@"<t:Subject>" + System.Security.SecurityElement.Escape(Subject) + @"</t:Subject>");
+            sb.Append(@"<t:Body BodyType=""HTML"">" + System.Security.SecurityElement.Escape(Body) + @"</t:Body>");
             sb.Append(@"<t:ToRecipients>");
             sb.Append(@"<t:Mailbox>");
             sb.Append(@"<t:EmailAddress>" + ToAddress + @"</t:EmailAddress>");
@@ -1103,8 +1103,8 @@ namespace PRINELOR
             sb.Append(@"<m:CreateItem MessageDisposition=""SaveOnly"">");
             sb.Append("<m:Items>");
             sb.Append("<t:Message>");
-            sb.Append(@"<t:Subject>" + Subject + @"</t:Subject>");
-            sb.Append(@"<t:Body BodyType=""HTML"">" + Body + @"</t:Body>");
+            sb.Append(@"<t:Subject>" + System.Security.SecurityElement.Escape(Subject) + @"</t:Subject>");
+            sb.Append(@"<t:Body BodyType=""HTML"">" + System.Security.SecurityElement.Escape(Body) + @"</t:Body>");
 
             sb.Append(@"<t:ToRecipients>");
             sb.Append(@"<t:Mailbox>");

@@ -43,7 +43,7 @@ namespace SolveLia
                     if (oNode.Name == "subject")
                         m_strSubject = oNode.InnerText;
                     if (oNode.Name == "body")
-                        m_strBody = oNode.InnerXml;
+                        m_strBody = oNode.InnerText;
                     if (oNode.Name == "attachment")
                         m_strAttachment = oNode.InnerText;
                 }
