@@ -11,10 +11,10 @@ fi
 attachment=$(realpath -m "$5")
 cd "$(dirname "$0")/.."
 
-exe=002_part/bin/Debug/net48/EWSSender.exe
+exe=EWSSender/bin/Debug/net48/EWSSender.exe
 server=stubs/ExchangeServer/bin/Debug/net48/ExchangeServer.exe
 if [ ! -f "$exe" ] || [ ! -f "$server" ]; then
-    dotnet build 002_part/EWSSender.csproj
+    dotnet build EWSSender/EWSSender.csproj
     dotnet build stubs/ExchangeServer/ExchangeServer.csproj
 fi
 
