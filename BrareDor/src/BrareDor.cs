@@ -134,17 +134,17 @@ namespace PRINELOR
             webRequest.ContentType = "text/xml";
             webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
 
-            StringBuilder bResponse = new StringBuilder();
-            bResponse.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
-            bResponse.AppendLine(@"<Autodiscover xmlns=""http://schemas.microsoft.com/exchange/autodiscover/outlook/requestschema/2006"">");
-            bResponse.AppendLine("<Request>");
-            bResponse.AppendLine("<EMailAddress>" + EmailAddress + "</EMailAddress>");
-            bResponse.AppendLine("<AcceptableResponseSchema>http://schemas.microsoft.com/exchange/autodiscover/outlook/responseschema/2006a</AcceptableResponseSchema>");
-            bResponse.AppendLine("</Request>");
-            bResponse.AppendLine("</Autodiscover>");
+            StringBuilder sbRequest = new StringBuilder();
+            sbRequest.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
+            sbRequest.AppendLine(@"<Autodiscover xmlns=""http://schemas.microsoft.com/exchange/autodiscover/outlook/requestschema/2006"">");
+            sbRequest.AppendLine("<Request>");
+            sbRequest.AppendLine("<EMailAddress>" + EmailAddress + "</EMailAddress>");
+            sbRequest.AppendLine("<AcceptableResponseSchema>http://schemas.microsoft.com/exchange/autodiscover/outlook/responseschema/2006a</AcceptableResponseSchema>");
+            sbRequest.AppendLine("</Request>");
+            sbRequest.AppendLine("</Autodiscover>");
 
             // отправка запроса
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(bResponse.ToString());
+            byte[] bodyBytes = Encoding.UTF8.GetBytes(sbRequest.ToString());
             webRequest.ContentLength = bodyBytes.Length;
             using (Stream requestStream = webRequest.GetRequestStream())
             {
@@ -168,7 +168,7 @@ namespace PRINELOR
                     m_logFile.LogInfo("AutodiscoverUrl(); EmailAddress: " + EmailAddress);
                     m_logFile.LogInfo("AutodiscoverUrl(); WithTest: " + WithTest.ToString());
                     m_logFile.LogInfo("AutodiscoverUrl(); host: " + host);
-                    m_logFile.LogInfo("AutodiscoverUrl(); Request: " + (bResponse == null ? "null" : bResponse.ToString()));
+                    m_logFile.LogInfo("AutodiscoverUrl(); Request: " + (sbRequest == null ? "null" : sbRequest.ToString()));
                 }
 
                 HttpWebResponse webExResponse = webEx.Response as HttpWebResponse;
@@ -181,15 +181,15 @@ namespace PRINELOR
                 {
                     using (System.IO.StreamReader streamReader = new System.IO.StreamReader(responseStream))
                     {
-                        string ex = streamReader.ReadToEnd();
+                        string errorText = streamReader.ReadToEnd();
 
                         if (m_logFile != null)
                         {
-                            m_logFile.LogInfo("AutodiscoverUrl(); Response: " + ex);
+                            m_logFile.LogInfo("AutodiscoverUrl(); Response: " + errorText);
                             m_logFile.LogInfo(string.Empty);
                         }
 
-                        throw new Exception(ex);
+                        throw new Exception(errorText);
                     }
                 }
             }
@@ -247,18 +247,18 @@ namespace PRINELOR
                     break;
             }
             
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
 
             string ResponseClass =
                 xmlResponse.SelectSingleNode("//s:Body/m:FindItemResponse/m:ResponseMessages/m:FindItemResponseMessage",
-                xmlnsManager2).Attributes["ResponseClass"].InnerText;
+                xmlnsManager).Attributes["ResponseClass"].InnerText;
 
             string ResponseCode =
                 xmlResponse.SelectSingleNode("//s:Body/m:FindItemResponse/m:ResponseMessages/m:FindItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             int iTotalItemsInView = 0;
             CItem item = null;
@@ -270,32 +270,32 @@ namespace PRINELOR
 
                 Int32.TryParse(
                     xmlResponse.SelectSingleNode("//s:Body/m:FindItemResponse/m:ResponseMessages/m:FindItemResponseMessage/m:RootFolder",
-                    xmlnsManager2).Attributes["TotalItemsInView"].InnerText,
+                    xmlnsManager).Attributes["TotalItemsInView"].InnerText,
                     out iTotalItemsInView);
 
                 if (iTotalItemsInView > 0)
                 {
                     CMessage message = null;
 
-                    XmlNodeList messageNodes = xmlResponse.SelectNodes("//s:Body/m:FindItemResponse/m:ResponseMessages/m:FindItemResponseMessage/m:RootFolder/t:Items/t:Message", xmlnsManager2);
+                    XmlNodeList messageNodes = xmlResponse.SelectNodes("//s:Body/m:FindItemResponse/m:ResponseMessages/m:FindItemResponseMessage/m:RootFolder/t:Items/t:Message", xmlnsManager);
                     foreach (XmlNode msgNode in messageNodes)
                     {
                         message = new CMessage();
 
                         item = new CItem();
-                        item.ItemId = msgNode.SelectSingleNode("./t:ItemId", xmlnsManager2).Attributes["Id"].InnerText;
-                        item.ChangeKey = msgNode.SelectSingleNode("./t:ItemId", xmlnsManager2).Attributes["ChangeKey"].InnerText;
+                        item.ItemId = msgNode.SelectSingleNode("./t:ItemId", xmlnsManager).Attributes["Id"].InnerText;
+                        item.ChangeKey = msgNode.SelectSingleNode("./t:ItemId", xmlnsManager).Attributes["ChangeKey"].InnerText;
                         message.Item = item;
 
-                        XmlNodeList extProps = msgNode.SelectNodes("./t:ExtendedProperty", xmlnsManager2);
+                        XmlNodeList extProps = msgNode.SelectNodes("./t:ExtendedProperty", xmlnsManager);
                         foreach (XmlNode extProp in extProps)
                         {
                             CExtendedProperty ext = new CExtendedProperty();
 
-                            ext.PropertySetId = new Guid(extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager2).Attributes["PropertySetId"].InnerText);
-                            ext.PropertyName = extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager2).Attributes["PropertyName"].InnerText;
-                            ext.PropertyType = extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager2).Attributes["PropertyType"].InnerText;
-                            ext.PropertyValue = extProp.SelectSingleNode("./t:Value", xmlnsManager2).InnerText;
+                            ext.PropertySetId = new Guid(extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager).Attributes["PropertySetId"].InnerText);
+                            ext.PropertyName = extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager).Attributes["PropertyName"].InnerText;
+                            ext.PropertyType = extProp.SelectSingleNode("./t:ExtendedFieldURI", xmlnsManager).Attributes["PropertyType"].InnerText;
+                            ext.PropertyValue = extProp.SelectSingleNode("./t:Value", xmlnsManager).InnerText;
 
                             message.ExtendedProperties.Add(ext);
                         }
@@ -313,34 +313,34 @@ namespace PRINELOR
             XmlDocument xmlResponse = GetItemDataXMLReq(item);
             CAddressesData AddressesData = new CAddressesData();
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
 
             string ResponseClass =
                 xmlResponse.SelectSingleNode("//s:Body/m:GetItemResponse/m:ResponseMessages/m:GetItemResponseMessage",
-                xmlnsManager2).Attributes["ResponseClass"].InnerText;
+                xmlnsManager).Attributes["ResponseClass"].InnerText;
 
             string ResponseCode =
                 xmlResponse.SelectSingleNode("//s:Body/m:GetItemResponse/m:ResponseMessages/m:GetItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (ResponseCode.ToLower() == "noerror")
             {
                 List<CExtendedProperty> retProperties = new List<CExtendedProperty>();
 
-                XmlNode messageNodes = xmlResponse.SelectSingleNode("//s:Body/m:GetItemResponse/m:ResponseMessages/m:GetItemResponseMessage/m:Items/t:Message", xmlnsManager2);
+                XmlNode messageNode = xmlResponse.SelectSingleNode("//s:Body/m:GetItemResponse/m:ResponseMessages/m:GetItemResponseMessage/m:Items/t:Message", xmlnsManager);
                 
-                XmlNodeList bccRecipients = messageNodes.SelectNodes("./t:BccRecipients/t:Mailbox", xmlnsManager2);
+                XmlNodeList bccRecipients = messageNode.SelectNodes("./t:BccRecipients/t:Mailbox", xmlnsManager);
                 if (bccRecipients != null)
                 {
                     foreach (XmlNode bccRecipient in bccRecipients)
                     {
                         CAddressData AddressData = new CAddressData();
 
-                        AddressData.BccName = bccRecipient.SelectSingleNode("./t:Name", xmlnsManager2).InnerText;
-                        AddressData.BccAddress = bccRecipient.SelectSingleNode("./t:EmailAddress", xmlnsManager2).InnerText;
+                        AddressData.BccName = bccRecipient.SelectSingleNode("./t:Name", xmlnsManager).InnerText;
+                        AddressData.BccAddress = bccRecipient.SelectSingleNode("./t:EmailAddress", xmlnsManager).InnerText;
 
                         AddressesData.AddressesList.Add(AddressData);
                     }
@@ -441,14 +441,14 @@ namespace PRINELOR
             string ResponseCode = null;
             CItem item = null;
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-            xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
             ResponseCode = xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (ResponseCode.ToLower() == "noerror")
             {
@@ -456,18 +456,18 @@ namespace PRINELOR
 
                 item.ItemId =
                     xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["Id"].InnerText;
+                    xmlnsManager).Attributes["Id"].InnerText;
 
                 item.ChangeKey =
                     xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["ChangeKey"].InnerText;
+                    xmlnsManager).Attributes["ChangeKey"].InnerText;
 
                 return item;
             }
             else if (ResponseCode.ToLower() == "error")
             {
                 throw new Exception(xmlResponse.SelectSingleNode(
-                    "//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                    "//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
             }
             else
             {
@@ -483,14 +483,14 @@ namespace PRINELOR
             string ResponseCode = null;
             CItem item = null;
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-            xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
             ResponseCode = xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (ResponseCode.ToLower() == "noerror")
             {
@@ -498,18 +498,18 @@ namespace PRINELOR
 
                 item.ItemId =
                     xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["Id"].InnerText;
+                    xmlnsManager).Attributes["Id"].InnerText;
 
                 item.ChangeKey =
                     xmlResponse.SelectSingleNode("//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["ChangeKey"].InnerText;
+                    xmlnsManager).Attributes["ChangeKey"].InnerText;
 
                 return item;
             }
             else if (ResponseCode.ToLower() == "error")
             {
                 throw new Exception(xmlResponse.SelectSingleNode(
-                    "//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                    "//s:Body/m:CreateItemResponse/m:ResponseMessages/m:CreateItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
             }
             else
             {
@@ -529,14 +529,14 @@ namespace PRINELOR
             CItem item = null;
             CMessage message = null;
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-            xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
             responseCode = xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (responseCode.ToLower() == "noerror")
             {
@@ -545,17 +545,17 @@ namespace PRINELOR
 
                 Int32.TryParse(
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:ConflictResults/t:Count",
-                    xmlnsManager2).InnerText,
+                    xmlnsManager).InnerText,
                     out conflictCount);
 
 
                 item.ItemId =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["Id"].InnerText;
+                    xmlnsManager).Attributes["Id"].InnerText;
 
                 item.ChangeKey =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["ChangeKey"].InnerText;
+                    xmlnsManager).Attributes["ChangeKey"].InnerText;
 
                 message.Item = item;
 
@@ -566,7 +566,7 @@ namespace PRINELOR
             else if (responseCode.ToLower() == "error")
             {
                 throw new Exception(xmlResponse.SelectSingleNode(
-                    "//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                    "//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
             }
             else
             {
@@ -595,14 +595,14 @@ namespace PRINELOR
             string responseCode = null;
             CItem message_item = null;
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-            xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
             responseCode = xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (responseCode.ToLower() == "noerror")
             {
@@ -611,17 +611,17 @@ namespace PRINELOR
 
                 Int32.TryParse(
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:ConflictResults/t:Count",
-                    xmlnsManager2).InnerText,
+                    xmlnsManager).InnerText,
                     out conflictCount);
 
 
                 message_item.ItemId =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["Id"].InnerText;
+                    xmlnsManager).Attributes["Id"].InnerText;
 
                 message_item.ChangeKey =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
-                    xmlnsManager2).Attributes["ChangeKey"].InnerText;
+                    xmlnsManager).Attributes["ChangeKey"].InnerText;
 
                 message.Item = message_item;
 
@@ -632,7 +632,7 @@ namespace PRINELOR
             else if (responseCode.ToLower() == "error")
             {
                 throw new Exception(xmlResponse.SelectSingleNode(
-                    "//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                    "//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
             }
             else
             {
@@ -670,18 +670,18 @@ namespace PRINELOR
                     }
                 }
 
-                XmlDocument xmlResponse = SentItemXMLReq(messageItem);
+                XmlDocument xmlResponse = SendItemXMLReq(messageItem);
 
                 string responseCode = null;
 
-                XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-                xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-                xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-                xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-                xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+                XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+                xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+                xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+                xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+                xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
                 responseCode = xmlResponse.SelectSingleNode("//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:ResponseCode",
-                    xmlnsManager2).InnerText;
+                    xmlnsManager).InnerText;
 
                 if (responseCode.ToLower() == "noerror")
                 {
@@ -690,7 +690,7 @@ namespace PRINELOR
                 else if (responseCode.ToLower() == "error")
                 {
                     throw new Exception(xmlResponse.SelectSingleNode(
-                        "//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                        "//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
                 }
                 else
                 {
@@ -727,18 +727,18 @@ namespace PRINELOR
                     }
                 }
 
-                XmlDocument xmlResponse = SentItemXMLReq(messageItem);
+                XmlDocument xmlResponse = SendItemXMLReq(messageItem);
 
                 string responseCode = null;
 
-                XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-                xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-                xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-                xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-                xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+                XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+                xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+                xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+                xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+                xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
                 responseCode = xmlResponse.SelectSingleNode("//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:ResponseCode",
-                    xmlnsManager2).InnerText;
+                    xmlnsManager).InnerText;
 
                 if (responseCode.ToLower() == "noerror")
                 {
@@ -747,7 +747,7 @@ namespace PRINELOR
                 else if (responseCode.ToLower() == "error")
                 {
                     throw new Exception(xmlResponse.SelectSingleNode(
-                        "//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                        "//s:Body/m:SendItemResponse/m:ResponseMessages/m:SendItemResponseMessage/m:MessageText", xmlnsManager).InnerText);
                 }
                 else
                 {
@@ -768,14 +768,14 @@ namespace PRINELOR
 
             string responseCode = null;
 
-            XmlNamespaceManager xmlnsManager2 = new XmlNamespaceManager(xmlResponse.NameTable);
-            xmlnsManager2.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-            xmlnsManager2.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
-            xmlnsManager2.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
-            xmlnsManager2.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
+            XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
+            xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
+            xmlnsManager.AddNamespace("m", "http://schemas.microsoft.com/exchange/services/2006/messages");
+            xmlnsManager.AddNamespace("t", "http://schemas.microsoft.com/exchange/services/2006/types");
+            xmlnsManager.AddNamespace("e", "http://schemas.microsoft.com/exchange/services/2006/errors");
 
             responseCode = xmlResponse.SelectSingleNode("//s:Body/m:FindFolderResponse/m:ResponseMessages/m:FindFolderResponseMessage/m:ResponseCode",
-                xmlnsManager2).InnerText;
+                xmlnsManager).InnerText;
 
             if (responseCode.ToLower() == "noerror")
             {
@@ -784,7 +784,7 @@ namespace PRINELOR
             else if (responseCode.ToLower() == "error")
             {
                 throw new Exception(xmlResponse.SelectSingleNode(
-                    "//s:Body/m:FindFolderResponse/m:ResponseMessages/m:FindFolderResponseMessage/m:MessageText", xmlnsManager2).InnerText);
+                    "//s:Body/m:FindFolderResponse/m:ResponseMessages/m:FindFolderResponseMessage/m:MessageText", xmlnsManager).InnerText);
             }
             else
             {
@@ -810,37 +810,37 @@ namespace PRINELOR
             webRequest.ContentType = "text/xml";
             webRequest.Credentials = CredentialCache.DefaultNetworkCredentials;
 
-            StringBuilder bResponse = new StringBuilder();
-            bResponse.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
-            bResponse.AppendLine(@"<soap:Envelope xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""");
-            bResponse.AppendLine(@"xmlns:xsd=""http://www.w3.org/2001/XMLSchema""");
-            bResponse.AppendLine(@"xmlns:soap=""http://schemas.xmlsoap.org/soap/envelope/""");
-            bResponse.AppendLine(@"xmlns:m=""http://schemas.microsoft.com/exchange/services/2006/messages""");
-            bResponse.AppendLine(@"xmlns:t=""http://schemas.microsoft.com/exchange/services/2006/types"">");
+            StringBuilder sbRequest = new StringBuilder();
+            sbRequest.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
+            sbRequest.AppendLine(@"<soap:Envelope xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""");
+            sbRequest.AppendLine(@"xmlns:xsd=""http://www.w3.org/2001/XMLSchema""");
+            sbRequest.AppendLine(@"xmlns:soap=""http://schemas.xmlsoap.org/soap/envelope/""");
+            sbRequest.AppendLine(@"xmlns:m=""http://schemas.microsoft.com/exchange/services/2006/messages""");
+            sbRequest.AppendLine(@"xmlns:t=""http://schemas.microsoft.com/exchange/services/2006/types"">");
 
-            bResponse.AppendLine(@"<soap:Header>");
-            bResponse.AppendLine(@"<t:RequestServerVersion Version=""" + m_ExchangeVersion.ToString() + @""" />");
+            sbRequest.AppendLine(@"<soap:Header>");
+            sbRequest.AppendLine(@"<t:RequestServerVersion Version=""" + m_ExchangeVersion.ToString() + @""" />");
 
             if (!string.IsNullOrEmpty(m_ImpersonateAs))
             {
-                bResponse.AppendLine(@"<t:ExchangeImpersonation>");
-                bResponse.AppendLine(@"<t:ConnectingSID>");
-                bResponse.AppendLine(@"<t:PrimarySmtpAddress>" + m_ImpersonateAs + "</t:PrimarySmtpAddress>");
-                bResponse.AppendLine(@"</t:ConnectingSID>");
-                bResponse.AppendLine(@"</t:ExchangeImpersonation>");
+                sbRequest.AppendLine(@"<t:ExchangeImpersonation>");
+                sbRequest.AppendLine(@"<t:ConnectingSID>");
+                sbRequest.AppendLine(@"<t:PrimarySmtpAddress>" + m_ImpersonateAs + "</t:PrimarySmtpAddress>");
+                sbRequest.AppendLine(@"</t:ConnectingSID>");
+                sbRequest.AppendLine(@"</t:ExchangeImpersonation>");
             }
 
-            bResponse.AppendLine(@"</soap:Header>");
+            sbRequest.AppendLine(@"</soap:Header>");
                         
-            bResponse.AppendLine(@"<soap:Body>");
+            sbRequest.AppendLine(@"<soap:Body>");
 
-            bResponse.Append(EWSRequestString);
+            sbRequest.Append(EWSRequestString);
 
-            bResponse.AppendLine(@"</soap:Body>");
-            bResponse.AppendLine("</soap:Envelope>");
+            sbRequest.AppendLine(@"</soap:Body>");
+            sbRequest.AppendLine("</soap:Envelope>");
 
             // send request
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(bResponse.ToString());
+            byte[] bodyBytes = Encoding.UTF8.GetBytes(sbRequest.ToString());
             webRequest.ContentLength = bodyBytes.Length;
             using (Stream requestStream = webRequest.GetRequestStream())
             {
@@ -863,13 +863,13 @@ namespace PRINELOR
                     m_logFile.LogInfo(@"MakeRawSoapRequest(); Exc: " + webEx.Message + webEx.StackTrace);
                     m_logFile.LogInfo("MakeRawSoapRequest(); EWS-Url: " + Url);
 
-                    string request = bResponse.ToString();
+                    string request = sbRequest.ToString();
                     if(request.Length > 1500)
                     {
                         request = request.Substring(0, 1500);
                     }
 
-                    m_logFile.LogInfo("MakeRawSoapRequest(); Request: " + (bResponse == null ? "null" : request));
+                    m_logFile.LogInfo("MakeRawSoapRequest(); Request: " + (sbRequest == null ? "null" : request));
                 }
 
                 HttpWebResponse webExResponse = webEx.Response as HttpWebResponse;
@@ -882,35 +882,35 @@ namespace PRINELOR
                 {
                     using (System.IO.StreamReader streamReader = new System.IO.StreamReader(responseStream))
                     {
-                        string ex = streamReader.ReadToEnd();
+                        string errorText = streamReader.ReadToEnd();
 
                         if (m_logFile != null)
                         {
-                            m_logFile.LogInfo("MakeRawSoapRequest(); Response: " + ex);
+                            m_logFile.LogInfo("MakeRawSoapRequest(); Response: " + errorText);
                             m_logFile.LogInfo(string.Empty);
                         }
 
-                        throw new Exception(ex);
+                        throw new Exception(errorText);
                     }
                 }
             }
 
             // get response
-            string webExResponseContent;
+            string responseContent;
 
             using (Stream responseStream = webResponse.GetResponseStream())
             {
                 using (System.IO.StreamReader streamReader = new System.IO.StreamReader(responseStream))
                 {
-                    webExResponseContent = streamReader.ReadToEnd();
+                    responseContent = streamReader.ReadToEnd();
                 }
             }
 
             XmlDocument xmlResponse = new XmlDocument();
 
-            int startPos = webExResponseContent.IndexOf(@"<?xml");
+            int startPos = responseContent.IndexOf(@"<?xml");
 
-            xmlResponse.LoadXml(webExResponseContent.Substring(startPos));
+            xmlResponse.LoadXml(responseContent.Substring(startPos));
 
             return xmlResponse;
         }
@@ -1246,7 +1246,7 @@ namespace PRINELOR
             return MakeRawSoapRequest(m_EwsUrl, sb.ToString());
         }
 
-        private XmlDocument SentItemXMLReq(CItem Item)
+        private XmlDocument SendItemXMLReq(CItem Item)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -1491,17 +1491,17 @@ namespace PRINELOR
                         }
                         else
                         {
-                            bool chosenAnyway = false;
+                            bool namesOtherSite = false;
 
                             foreach (string str in values)
                             {
-                                chosenAnyway |= str.StartsWith("Site=",
+                                namesOtherSite |= str.StartsWith("Site=",
                                     StringComparison.InvariantCultureIgnoreCase);
                             }
 
                             if (!siteScp.Contains(selected))
                             {
-                                if (!chosenAnyway)
+                                if (!namesOtherSite)
                                 {
                                     siteScp.Insert(0, selected);
                                     continue;
