@@ -655,7 +655,6 @@ namespace PRINELOR
         public bool SentMessage(string ToAddress, string Subject, string Body, List<string> FilesToAttach)
         {
             CItem messageItem = CreateItem(ToAddress, Subject, Body);
-            List<CAttachment> attachments = new List<CAttachment>();
             CAttachment attach = null;
 
             if (messageItem != null)
@@ -665,7 +664,6 @@ namespace PRINELOR
                     foreach (string file in FilesToAttach)
                     {
                         attach = CreateFileAttachment(messageItem, file);
-                        attachments.Add(attach);
                         messageItem = attach.RootItem;
                     }
                 }
@@ -712,7 +710,6 @@ namespace PRINELOR
         public bool SentMessage(string ToAddress, string FromAddress, string Subject, string Body, List<string> FilesToAttach)
         {
             CItem messageItem = CreateItem(ToAddress, FromAddress, Subject, Body);
-            List<CAttachment> attachments = new List<CAttachment>();
             CAttachment attach = null;
 
             if (messageItem != null)
@@ -722,7 +719,6 @@ namespace PRINELOR
                     foreach (string file in FilesToAttach)
                     {
                         attach = CreateFileAttachment(messageItem, file);
-                        attachments.Add(attach);
                         messageItem = attach.RootItem;
                     }
                 }
@@ -1470,52 +1466,46 @@ namespace PRINELOR
             string siteFilter = "Site=" + siteName;
             List<string> siteScp = new List<string>();
 
-            while (true)
+            foreach (SearchResult searchResult in searchResults)
             {
-                foreach (SearchResult searchResult in searchResults)
+                ResultPropertyValueCollection values =
+                    searchResult.Properties["keywords"];
+                
+                if (values.Contains("77378F46-2C66-4aa9-A6A6-3E7A48B19596"))
                 {
-                    ResultPropertyValueCollection values =
-                        searchResult.Properties["keywords"];
-                    
-                    if (values.Contains("77378F46-2C66-4aa9-A6A6-3E7A48B19596"))
+                    selected = searchResult.Properties[
+                        "serviceBindingInformation"][0] as string;
+
+                    if (values.Contains(siteFilter))
                     {
-                        selected = searchResult.Properties[
-                            "serviceBindingInformation"][0] as string;
-
-                        if (values.Contains(siteFilter))
+                        if (!hostList.Contains(selected))
                         {
-                            if (!hostList.Contains(selected))
-                            {
-                                hostList.Add(selected);
-                            }
+                            hostList.Add(selected);
                         }
-                        else
+                    }
+                    else
+                    {
+                        bool namesOtherSite = false;
+
+                        foreach (string str in values)
                         {
-                            bool namesOtherSite = false;
+                            namesOtherSite |= str.StartsWith("Site=",
+                                StringComparison.InvariantCultureIgnoreCase);
+                        }
 
-                            foreach (string str in values)
+                        if (!siteScp.Contains(selected))
+                        {
+                            if (!namesOtherSite)
                             {
-                                namesOtherSite |= str.StartsWith("Site=",
-                                    StringComparison.InvariantCultureIgnoreCase);
+                                siteScp.Insert(0, selected);
                             }
-
-                            if (!siteScp.Contains(selected))
+                            else
                             {
-                                if (!namesOtherSite)
-                                {
-                                    siteScp.Insert(0, selected);
-                                    continue;
-                                }
-                                else
-                                {
-                                    siteScp.Add(selected);
-                                    continue;
-                                }
+                                siteScp.Add(selected);
                             }
                         }
                     }
                 }
-                break;
             }
 
             if (siteScp.Count > 0)
@@ -1536,7 +1526,7 @@ namespace PRINELOR
         {
             try
             {
-                return ActiveDirectorySite.GetComputerSite().Domains[0].Name as string;
+                return ActiveDirectorySite.GetComputerSite().Domains[0].Name;
             }
             catch (ActiveDirectoryObjectNotFoundException)
             {
@@ -1556,7 +1546,7 @@ namespace PRINELOR
         {
             try
             {
-                return ActiveDirectorySite.GetComputerSite().Name as string;
+                return ActiveDirectorySite.GetComputerSite().Name;
             }
             catch (ActiveDirectoryObjectNotFoundException)
             {
