@@ -1,7 +1,4 @@
 using System;
-using System.Net.Sockets;
-using System.DirectoryServices;
-using System.DirectoryServices.ActiveDirectory;
 using System.Collections.Generic;
 
 namespace PRINELOR

@@ -1,6 +1,3 @@
-using System.DirectoryServices;
-using System.DirectoryServices.ActiveDirectory;
-
 namespace PRINELOR
 {
     class CAutodiscover
