@@ -37,8 +37,8 @@ namespace SolveLia
             try
             {
                 PRINELOR.BrareDor proxy = new PRINELOR.BrareDor(PRINELOR.ExchangeVersion.Exchange2007_SP1, null);
-                proxy.Initialize(parameters.m_strFrom);
-                return proxy.SentMessage(parameters.m_strTo, parameters.m_strFrom, parameters.m_strSubject, parameters.m_strBody, new List<string>() { parameters.m_strAttachment });
+                proxy.Initialize(parameters.From);
+                return proxy.SentMessage(parameters.To, parameters.From, parameters.Subject, parameters.Body, new List<string>() { parameters.Attachment });
             }
             catch (Exception e)
             {

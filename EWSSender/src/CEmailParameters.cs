@@ -9,11 +9,11 @@ namespace SolveLia
     public class CEmailParameters
     {
         //properties
-        public string m_strTo { get; set; }
-        public string m_strFrom { get; set; }
-        public string m_strSubject { get; set; }
-        public string m_strBody { get; set; }
-        public string m_strAttachment { get; set; }
+        public string To { get; set; }
+        public string From { get; set; }
+        public string Subject { get; set; }
+        public string Body { get; set; }
+        public string Attachment { get; set; }
 
         /// <summary>
         /// Gets necessary parameters
@@ -37,15 +37,15 @@ namespace SolveLia
                 foreach (XmlNode oNode in oRoot.ChildNodes)
                 {
                     if (oNode.Name == "to")
-                        m_strTo = oNode.InnerText.Replace(" ", "");
+                        To = oNode.InnerText.Replace(" ", "");
                     if (oNode.Name == "from")
-                        m_strFrom = oNode.InnerText;
+                        From = oNode.InnerText;
                     if (oNode.Name == "subject")
-                        m_strSubject = oNode.InnerText;
+                        Subject = oNode.InnerText;
                     if (oNode.Name == "body")
-                        m_strBody = oNode.InnerText;
+                        Body = oNode.InnerText;
                     if (oNode.Name == "attachment")
-                        m_strAttachment = oNode.InnerText;
+                        Attachment = oNode.InnerText;
                 }
             }
             catch (Exception e)
