@@ -593,7 +593,7 @@ namespace PRINELOR
             XmlDocument xmlResponse = UpdateBccFieldXMLReq(item, addressesData);
             int conflictCount = 0;
             string responseCode = null;
-            CItem message_item = null;
+            CItem messageItem = null;
 
             XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmlResponse.NameTable);
             xmlnsManager.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
@@ -607,7 +607,7 @@ namespace PRINELOR
             if (responseCode.ToLower() == "noerror")
             {
                 message = new CMessage();
-                message_item = new CItem();
+                messageItem = new CItem();
 
                 Int32.TryParse(
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:ConflictResults/t:Count",
@@ -615,15 +615,15 @@ namespace PRINELOR
                     out conflictCount);
 
 
-                message_item.ItemId =
+                messageItem.ItemId =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
                     xmlnsManager).Attributes["Id"].InnerText;
 
-                message_item.ChangeKey =
+                messageItem.ChangeKey =
                     xmlResponse.SelectSingleNode("//s:Body/m:UpdateItemResponse/m:ResponseMessages/m:UpdateItemResponseMessage/m:Items/t:Message/t:ItemId",
                     xmlnsManager).Attributes["ChangeKey"].InnerText;
 
-                message.Item = message_item;
+                message.Item = messageItem;
 
                 return message;
 
