@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Security;
+using System.Runtime.InteropServices;
 using PRINELOR;
 using Xunit;
 
@@ -16,6 +17,8 @@ namespace BrareDorTests
 
             Exception e = Assert.ThrowsAny<Exception>(() => proxy.Initialize("user@example.com"));
             Assert.Contains("Unable to connect to EWS", e.Message);
+            // off a domain Autodiscover goes on to the directory, which can't be contacted
+            Assert.IsType<COMException>(Assert.ThrowsAny<Exception>(() => proxy.AutodiscoverUrl("user@example.com")));
         }
 
         [Fact]

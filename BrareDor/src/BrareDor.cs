@@ -117,7 +117,7 @@ namespace PRINELOR
             m_Autodiscover = new CAutodiscover();
 
             // https://local.domain/Autodiscover/Autodiscover.xml
-            string host = GetRedirectionUrl().ToString();
+            string host = GetRedirectionUrl()?.ToString();
 
             // https://mail.domain/Autodiscover/Autodiscover.xml
             // https://autodiscover.mail.domain/Autodiscover/Autodiscover.xml
