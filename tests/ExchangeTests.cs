@@ -42,11 +42,13 @@ namespace BrareDorTests
         {
             BrareDor proxy = Connect();
             CItem item = proxy.CreateItem(WellKnownFolders.Inbox, Mime("<one@example.com>", "Hello"));
-            proxy.CreateItem(WellKnownFolders.Inbox, Mime("<two@example.com>", "Other"));
+            CItem other = proxy.CreateItem(WellKnownFolders.Inbox, Mime("<two&2@example.com>", "Other"));
 
             List<CMessage> found = proxy.GetItemsByPropertyValue(WellKnownFolders.Inbox, null, "<one@example.com>", EnumMessageSearchProperty.MessageId);
 
             Assert.Equal(item.ItemId, Assert.Single(found).Item.ItemId);
+            found = proxy.GetItemsByPropertyValue(WellKnownFolders.Inbox, null, "<two&2@example.com>", EnumMessageSearchProperty.MessageId);
+            Assert.Equal(other.ItemId, Assert.Single(found).Item.ItemId);
             Assert.Empty(proxy.GetItemsByPropertyValue(WellKnownFolders.Drafts, null, "<one@example.com>", EnumMessageSearchProperty.MessageId));
         }
 
