@@ -56,19 +56,19 @@ namespace BrareDorTests
         public void ProgramSendsTheMailWithItsAttachment()
         {
             Directory.CreateDirectory(m_strRoot);
-            string strAttachment = Path.Combine(m_strRoot, "sync.log");
+            string strAttachment = Path.Combine(m_strRoot, "sync & backup.log");
             File.WriteAllText(strAttachment, "synchronized");
 
             string strLog = RunProgram(m_strPrefix + "ews/exchange.asmx",
                 "<EWSSender><to>bob@example.com</to><from>alice@example.com</from><subject>Fish &amp; chips</subject>"
-                + "<body>&lt;p&gt;All &amp;amp; done&lt;/p&gt;</body><attachment>" + strAttachment + "</attachment></EWSSender>");
+                + "<body>&lt;p&gt;All &amp;amp; done&lt;/p&gt;</body><attachment>" + strAttachment.Replace("&", "&amp;") + "</attachment></EWSSender>");
 
             Assert.Equal("1", strLog);
             CStoredItem received = Assert.Single(Folder("bob@example.com", "inbox"));
             Assert.Equal("Fish & chips", received.Subject);
             Assert.Equal("<p>All &amp; done</p>", received.Body);
             Assert.Equal("alice@example.com", received.From);
-            Assert.Equal("sync.log", Assert.Single(received.Attachments).Key);
+            Assert.Equal("sync & backup.log", Assert.Single(received.Attachments).Key);
             Assert.Equal("synchronized", Encoding.UTF8.GetString(Assert.Single(received.Attachments).Value));
         }
 

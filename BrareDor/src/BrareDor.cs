@@ -1133,7 +1133,7 @@ namespace PRINELOR
             sb.Append(@"<m:ParentItemId Id=""" + ParentItem.ItemId + @""" />");
             sb.Append(@"<m:Attachments>");
             sb.Append(@"<t:FileAttachment>");
-            sb.Append(@"<t:Name>" + Path.GetFileName(FilePath) + @"</t:Name>");
+            sb.Append(@"<t:Name>" + System.Security.SecurityElement.Escape(Path.GetFileName(FilePath)) + @"</t:Name>");
             sb.Append(@"<t:Content>" + Convert.ToBase64String(File.ReadAllBytes(FilePath)) + @"</t:Content>");
             sb.Append(@"</t:FileAttachment>");
             sb.Append(@"</m:Attachments>");
