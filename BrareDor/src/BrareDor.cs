@@ -1425,6 +1425,7 @@ namespace PRINELOR
             ldapQuery = "LDAP://RootDSE";
             DirectoryEntry entry = new DirectoryEntry(ldapQuery);
             config = entry.Properties["configurationNamingContext"].Value as string;
+            entry.Dispose();
 
             // search SCP
             DirectoryEntry scpContainer = new DirectoryEntry(@"LDAP://" + config);
@@ -1460,6 +1461,9 @@ namespace PRINELOR
 
             if (string.IsNullOrEmpty(siteName))
             {
+                searchResults.Dispose();
+                searcher.Dispose();
+                scpContainer.Dispose();
                 return hostList;
             }
 
@@ -1507,6 +1511,10 @@ namespace PRINELOR
                     }
                 }
             }
+
+            searchResults.Dispose();
+            searcher.Dispose();
+            scpContainer.Dispose();
 
             if (siteScp.Count > 0)
             {

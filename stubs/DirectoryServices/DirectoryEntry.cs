@@ -9,7 +9,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// An entry of the directory by its path, LDAP://RootDSE or LDAP://distinguished-name.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         public string Path { get; private set; }
 
@@ -37,6 +37,13 @@ namespace System.DirectoryServices
                 }
                 return new PropertyCollection(attributes);
             }
+        }
+
+        /// <summary>
+        /// Nothing to release: the directory is read from its file on each call.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
@@ -80,7 +87,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// Searches the entries under an entry (itself included) with an LDAP filter.
     /// </summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private DirectoryEntry m_SearchRoot;
 
@@ -120,9 +127,16 @@ namespace System.DirectoryServices
             }
             return new SearchResultCollection(results);
         }
+
+        /// <summary>
+        /// Nothing to release: the directory is read from its file on each call.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class SearchResultCollection : IEnumerable
+    public class SearchResultCollection : IEnumerable, IDisposable
     {
         private List<SearchResult> m_Results;
 
@@ -139,6 +153,13 @@ namespace System.DirectoryServices
         public IEnumerator GetEnumerator()
         {
             return m_Results.GetEnumerator();
+        }
+
+        /// <summary>
+        /// Nothing to release: the directory is read from its file on each call.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
