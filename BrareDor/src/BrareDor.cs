@@ -923,7 +923,7 @@ namespace PRINELOR
         private XmlDocument GetItemsByPropertyValueXMLReq(string FolderName, List<CExtendedProperty> PropertiesToShow,
             string SearchPropertyValue, string SearchPropertyTagId, string SearchPropertyType)
         {
-            string searchValue = string.IsNullOrEmpty(SearchPropertyValue) ? SearchPropertyValue : System.Security.SecurityElement.Escape(SearchPropertyValue);
+            string searchValue = System.Security.SecurityElement.Escape(SearchPropertyValue);
             
             StringBuilder sb = new StringBuilder();
 
